@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.UI;
 using RoR2;
 using RoR2.Stats;
@@ -13,6 +12,12 @@ namespace RunCard
 		public int count;
 		public Color border;
 		public int order;
+	}
+	class StageResult
+	{
+		public string name;
+		public float seconds;
+		public int itemsGained;
 	}
 	class CardEnemy
 	{
