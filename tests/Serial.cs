@@ -1,0 +1,4 @@
+using Xunit;
+
+// The plug-in and the stand-ins keep static state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
