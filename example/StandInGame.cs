@@ -71,6 +71,7 @@ namespace RunCard.Example
             Language.SetString("STAGE_2_NAME", "Abandoned Aqueduct");
             Language.SetString("STAGE_3_NAME", "Rallypoint Delta");
             Language.SetString("DIFFICULTY_BAR_2", "Hard");
+            Language.SetString("GAME_END_CONTINUE", "Continue");
             Language.SetString("STATNAME_TOTALDISTANCETRAVELED", "Distance Traveled:");
         }
 
@@ -97,7 +98,7 @@ namespace RunCard.Example
                 Host.Frame();
                 for (int second = 0; second < 120; second++)
                 {
-                    run.ambientLevel += 1f / 60f;
+                    run.ambientLevel += 1f / 50f;
                     if (second % 40 == 0) master.inventory.GiveItem(gains[(s * 3 + second / 40) % gains.Length]);
                     if (second % 10 == 0) Kill(second % 20 == 0 ? lemurian : beetle);
                     Host.Frame(1f);
