@@ -55,9 +55,10 @@ namespace RunCard.Example
             lemurian = Body("LemurianBody", "LEMURIAN_BODY_NAME", "Lemurian", new Color(0.5f, 0.3f, 0.6f));
             beetle = Body("BeetleBody", "BEETLE_BODY_NAME", "Beetle", new Color(0.6f, 0.5f, 0.3f));
             SurvivorCatalog.Register(new SurvivorDef { bodyPrefab = BodyCatalog.GetBodyPrefab(survivor), primaryColor = new Color(0.85f, 0.55f, 0.2f) });
-            Tier(ItemTier.Tier1, ColorCatalog.ColorIndex.Tier1Item);
-            Tier(ItemTier.Tier2, ColorCatalog.ColorIndex.Tier2Item);
-            Tier(ItemTier.Tier3, ColorCatalog.ColorIndex.Tier3Item);
+            Tier(ItemTier.Tier1, ColorCatalog.ColorIndex.Tier1Item, new Color(0.9f, 0.9f, 0.9f));
+            Tier(ItemTier.Tier2, ColorCatalog.ColorIndex.Tier2Item, new Color(0.45f, 0.8f, 0.3f));
+            Tier(ItemTier.Tier3, ColorCatalog.ColorIndex.Tier3Item, new Color(0.85f, 0.3f, 0.3f));
+            ColorCatalog.SetColor(ColorCatalog.ColorIndex.Equipment, new Color(1f, 0.55f, 0.15f));
             syringe = Item("ITEM_SYRINGE_NAME", "Soldier's Syringe", ItemTier.Tier1, new Color(0.8f, 0.8f, 0.8f));
             crowbar = Item("ITEM_CROWBAR_NAME", "Crowbar", ItemTier.Tier1, new Color(0.7f, 0.2f, 0.2f));
             ukulele = Item("ITEM_UKULELE_NAME", "Ukulele", ItemTier.Tier2, new Color(0.3f, 0.8f, 0.3f));
@@ -231,9 +232,10 @@ namespace RunCard.Example
             return BodyCatalog.Register(prefab);
         }
 
-        private static void Tier(ItemTier tier, ColorCatalog.ColorIndex color)
+        private static void Tier(ItemTier tier, ColorCatalog.ColorIndex index, Color color)
         {
-            ItemTierCatalog.Register(new ItemTierDef { tier = tier, colorIndex = color });
+            ColorCatalog.SetColor(index, color);
+            ItemTierCatalog.Register(new ItemTierDef { tier = tier, colorIndex = index });
         }
 
         private static ItemIndex Item(string token, string display, ItemTier tier, Color color)

@@ -138,19 +138,13 @@ namespace RoR2
     public static class ColorCatalog
     {
         public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item, LunarItem, BossItem, VoidItem, Equipment }
-        // The host's colours, over the fixed ones below
+        // The host's colours; white where it set none
         internal static readonly Dictionary<ColorIndex, Color> colors = new Dictionary<ColorIndex, Color>();
-        private static readonly Color[] fixedColors =
-        {
-            Color.white, new Color(1f, 1f, 1f), new Color(0.47f, 0.78f, 0.27f), new Color(0.89f, 0.30f, 0.27f),
-            new Color(0.19f, 0.56f, 0.95f), new Color(0.91f, 0.85f, 0.26f), new Color(0.84f, 0.34f, 0.82f), new Color(1f, 0.50f, 0.13f)
-        };
         public static void SetColor(ColorIndex index, Color color) { colors[index] = color; }
         public static Color GetColor(ColorIndex index)
         {
             Color color;
-            if (colors.TryGetValue(index, out color)) return color;
-            return (int)index >= 0 && (int)index < fixedColors.Length ? fixedColors[(int)index] : Color.white;
+            return colors.TryGetValue(index, out color) ? color : Color.white;
         }
     }
 
