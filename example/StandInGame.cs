@@ -220,7 +220,7 @@ namespace RunCard.Example
             return rect;
         }
 
-        private static BodyIndex Body(string name, string token, string display, Color color)
+        public static BodyIndex Body(string name, string token, string display, Color color)
         {
             var prefab = new GameObject(name);
             prefab.SetActive(false);
@@ -238,7 +238,7 @@ namespace RunCard.Example
             ItemTierCatalog.Register(new ItemTierDef { tier = tier, colorIndex = index });
         }
 
-        private static ItemIndex Item(string token, string display, ItemTier tier, Color color)
+        public static ItemIndex Item(string token, string display, ItemTier tier, Color color)
         {
             Language.SetString(token, display);
             return ItemCatalog.Register(new ItemDef { nameToken = token, tier = tier, pickupIconSprite = Icon(color) });

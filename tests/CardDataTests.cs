@@ -57,24 +57,11 @@ namespace RunCard.Tests
             return card.title + ": " + card.titleReason;
         }
 
-        private static ItemIndex Item(string token, string name, ItemTier tier)
-        {
-            Language.SetString(token, name);
-            return ItemCatalog.Register(new ItemDef { nameToken = token, tier = tier, pickupIconSprite = StandInGame.Icon(Color.white) });
-        }
-
-        private static BodyIndex Body(string name, string token)
-        {
-            var prefab = new GameObject(name);
-            prefab.AddComponent<CharacterBody>().baseNameToken = token;
-            return BodyCatalog.Register(prefab);
-        }
-
         [Fact]
         public void TitleIsTheFirstRuleTheRunFits()
         {
             // Nine lunar kinds of nine each: 81 items, no stack of ten
-            var lunar = Enumerable.Range(0, 9).Select(i => (Item("LUNAR_" + i, "Lunar " + i, ItemTier.Lunar), 9)).ToArray();
+            var lunar = Enumerable.Range(0, 9).Select(i => (StandInGame.Item("LUNAR_" + i, "Lunar " + i, ItemTier.Lunar, Color.white), 9)).ToArray();
             var fiveLunar = new[] { (lunar[0].Item1, 5) };
 
             // Dead early and untouched: the earlier rule wins
@@ -158,13 +145,10 @@ namespace RunCard.Tests
         [Fact]
         public void EnemiesSharingANameAreMergedAndTheBiggestKept()
         {
-            BodyIndex elder = Body("LemurianBody2", "LEMURIAN_BODY_NAME");
-            BodyIndex wisp = Body("WispBody", "WISP_BODY_NAME");
-            BodyIndex golem = Body("GolemBody", "GOLEM_BODY_NAME");
-            BodyIndex imp = Body("ImpBody", "IMP_BODY_NAME");
-            Language.SetString("WISP_BODY_NAME", "Wisp");
-            Language.SetString("GOLEM_BODY_NAME", "<color=grey>Golem</color>");
-            Language.SetString("IMP_BODY_NAME", "Imp");
+            BodyIndex elder = StandInGame.Body("LemurianBody2", "LEMURIAN_BODY_NAME", "Lemurian", Color.white);
+            BodyIndex wisp = StandInGame.Body("WispBody", "WISP_BODY_NAME", "Wisp", Color.white);
+            BodyIndex golem = StandInGame.Body("GolemBody", "GOLEM_BODY_NAME", "<color=grey>Golem</color>", Color.white);
+            BodyIndex imp = StandInGame.Body("ImpBody", "IMP_BODY_NAME", "Imp", Color.white);
             RunReport report = Report(600);
             StatSheet sheet = report.GetPlayerInfo(0).statSheet;
             foreach (var (body, kills) in new[] { (game.lemurian, 5UL), (elder, 4UL), (game.beetle, 7UL), (wisp, 3UL), (golem, 2UL), (imp, 1UL) })
