@@ -25,6 +25,7 @@ namespace RunCard.Example
         public Run run;
         public CharacterMaster master;
         public CharacterBody body;
+        public DifficultyBarController bar;
         public readonly StatSheet stats = new StatSheet();
         public readonly ulong seed = 0x5EED_0000_1234_ABCD;
 
@@ -82,7 +83,7 @@ namespace RunCard.Example
         {
             run = new GameObject("Run").AddComponent<Run>();
             run.seed = seed;
-            var bar = new GameObject("HUD").AddComponent<DifficultyBarController>();
+            bar = new GameObject("HUD").AddComponent<DifficultyBarController>();
             bar.levelsPerSegment = 3f;
             bar.segmentDefs = Enumerable.Range(0, 5).Select(i => new DifficultyBarController.SegmentDef { token = "DIFFICULTY_BAR_" + i, color = Color.HSVToRGB(0.3f - i * 0.07f, 0.7f, 0.9f) }).ToArray();
             var player = new GameObject("PlayerMaster");
@@ -155,7 +156,7 @@ namespace RunCard.Example
                 equipment = new[] { fuelCell }
             });
             UnityEngine.Object.Destroy(run.gameObject);
-            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<DifficultyBarController>()[0].gameObject);
+            UnityEngine.Object.Destroy(bar.gameObject);
             return report;
         }
 
