@@ -136,6 +136,7 @@ namespace RunCard.Example
             Inventory inventory = master.inventory;
             var report = new RunReport
             {
+                runGuid = run.GetUniqueId(),
                 seed = seed,
                 snapshotTimeUtc = DateTime.UtcNow,
                 ruleBook = new RuleBook(),

@@ -8,7 +8,8 @@ namespace RunCard
 {
     // What the run report does not keep, watched while the run is played: when each stage began
     // and how many items each player held then, each player's biggest multikill, and the highest
-    // difficulty the HUD's bar reached. One run is kept at a time, known by its seed.
+    // difficulty the HUD's bar reached. One run is kept at a time, known by its id, which the host
+    // shares with every player (the seed it keeps to itself).
 
     internal static class RunTracker
     {
@@ -22,7 +23,7 @@ namespace RunCard
 
         private class Record
         {
-            public ulong seed;
+            public Guid id;
             public readonly List<StageEntry> stages = new List<StageEntry>();
             public readonly Dictionary<CharacterMaster, int> multikills = new Dictionary<CharacterMaster, int>();
             // -1 until the bar has been seen
@@ -48,7 +49,7 @@ namespace RunCard
         private static void OnRunStart(Run run)
         {
             // A new run drops whatever the last one left.
-            record = new Record { seed = run.seed };
+            record = new Record { id = run.GetUniqueId() };
         }
 
         private static void OnStageStart(Stage stage)
@@ -56,7 +57,7 @@ namespace RunCard
             Run run = Run.instance;
             if (run == null) return;
             // A stage with no record of its run, or of another run, starts one.
-            if (record == null || record.seed != run.seed) record = new Record { seed = run.seed };
+            if (record == null || record.id != run.GetUniqueId()) record = new Record { id = run.GetUniqueId() };
 
             StageEntry entry = new StageEntry { start = run.GetRunStopwatch() };
             if (stage != null && stage.sceneDef != null) entry.name = Language.GetString(stage.sceneDef.nameToken) ?? "";
@@ -82,7 +83,7 @@ namespace RunCard
         public static void Poll()
         {
             Run run = Run.instance;
-            if (run == null || record == null || record.seed != run.seed) return;
+            if (run == null || record == null || record.id != run.GetUniqueId()) return;
 
             // The game resets a multikill a second after the last kill, so the best one is kept
             // here as it happens.
@@ -116,7 +117,7 @@ namespace RunCard
         // The report's run only: a record of any other run gives no stages.
         private static bool Holds(RunReport report)
         {
-            return report != null && record != null && record.seed == report.seed;
+            return report != null && record != null && record.id == report.runGuid;
         }
 
         // Each stage's time and items gained, in the order played. A stage runs until the next one

@@ -311,7 +311,9 @@ namespace RoR2
         public ulong seed;
         public float ambientLevel = 1f;
         private float runStopwatch;
+        private readonly Guid uniqueId = Guid.NewGuid();
 
+        public Guid GetUniqueId() { return uniqueId; }
         public float GetRunStopwatch() { return runStopwatch; }
         // Host side
         public void SetRunStopwatch(float seconds) { runStopwatch = seconds; }
@@ -334,6 +336,7 @@ namespace RoR2
 
     public class RunReport
     {
+        public Guid runGuid;
         public ulong seed;
         public DateTime snapshotTimeUtc;
         public RuleBook ruleBook;

@@ -27,6 +27,9 @@ namespace RunCard.Tests
             var game = new StandInGame();
             game.PlayRun(3);
             RunReport report = game.EndRun();
+            // Only the host's Run holds the seed: a client's reads 0 while its report carries the
+            // host's. Seeds that differ must not cost the card its stages.
+            report.seed = 0x0123_4567_89AB_CDEF;
 
             var card = CardData.From(report, 0, null);
             Assert.Equal(new[] { "Distant Roost", "Abandoned Aqueduct", "Rallypoint Delta" }, card.stages.Select(s => s.name));
@@ -40,7 +43,8 @@ namespace RunCard.Tests
             Assert.Equal("HARD", card.peakDifficulty);
             Assert.Equal((Color32)Color.HSVToRGB(0.16f, 0.7f, 0.9f), (Color32)card.peakColor);
 
-            report.seed++;
+            // A report of another run gives nothing.
+            report.runGuid = Guid.NewGuid();
             Assert.Empty(RunTracker.Stages(report, game.master, 8, 0));
             Assert.Equal(0, RunTracker.BestMultikill(report, game.master));
             Assert.False(RunTracker.PeakDifficulty(report, out _, out _));
