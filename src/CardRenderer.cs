@@ -85,7 +85,7 @@ namespace RunCard{
       Section("encounters",()=>Encounters(card));
       Section("footer",()=>{
         if(!string.IsNullOrEmpty(card.date))Label(card.date,40,646,200,14,10.5f,TextDim,TextAlignmentOptions.Left);
-        if(!string.IsNullOrEmpty(card.seed))Label("SEED "+card.seed,372,646,400,14,10.5f,TextDim,TextAlignmentOptions.Left);
+        if(!string.IsNullOrEmpty(card.seed))Label("SEED "+card.seed,X0,646,400,14,10.5f,TextDim,TextAlignmentOptions.Left);
         if(card.showCredit)Label("RunCard",960,646,200,14,10.5f,TextDim,TextAlignmentOptions.Right,true);
       });
       // Builds layout and text meshes now so Capture reads a finished card.
@@ -159,10 +159,10 @@ namespace RunCard{
       }
     }
     void Outcome(CardData card){
-      Label(card.result,372,28,440,66,56f,resultColor,TextAlignmentOptions.Left,true,30f);
+      Label(card.result,X0,28,440,66,56f,resultColor,TextAlignmentOptions.Left,true,30f);
       Label(card.flavor,374,96,470,22,14.5f,TextSoft,TextAlignmentOptions.Left,false,10f,true);
       if(!card.dead)return;
-      float right=1160;
+      float right=X1;
       if(card.killerPortrait!=null){
         Portrait(card.killerPortrait,1068,38,90,resultColor,2,card.killer);
         right=1052;
@@ -177,20 +177,20 @@ namespace RunCard{
     void Numbers(CardData card){
       var values=new[]{card.time,card.stagesCleared.ToString(),card.level.ToString(),card.kills,card.damage,card.gold};
       var captions=new[]{"TIME",card.stagesCleared==1?"STAGE CLEARED":"STAGES CLEARED","LEVEL","KILLS","DAMAGE","GOLD"};
-      Box(372,146,788,62,Mix(Color.white,0.05f));
-      Box(372,146,788,1,Mix(Color.white,0.12f));
-      Box(372,207,788,1,Mix(Color.white,0.055f));
+      Box(X0,146,MW,62,Mix(Color.white,0.05f));
+      Box(X0,146,MW,1,Mix(Color.white,0.12f));
+      Box(X0,207,MW,1,Mix(Color.white,0.055f));
       // Six equal columns of about 131.3 units. values and captions must stay in the same order.
       const float slot=MW/6f;
       for(int i=0;i<values.Length;i++){
-        float x=372+i*slot;
+        float x=X0+i*slot;
         Label(values[i],x+4,151,slot-8,34,27f,TextMain,TextAlignmentOptions.Center,true,15f);
         Label(captions[i],x+2,185,slot-4,16,10f,TextDim,TextAlignmentOptions.Center,true,7f);
         if(i>0)Box(x,158,1,38,Mix(Color.white,0.1f));
       }
     }
     void Items(CardData card){
-      Label("ITEMS",372,224,60,16,12f,TextDim,TextAlignmentOptions.Left,true);
+      Label("ITEMS",X0,224,60,16,12f,TextDim,TextAlignmentOptions.Left,true);
       Label(card.itemTotal.ToString(),422,222,54,20,15f,TextMain,TextAlignmentOptions.Left,true,10f);
       int total=0; foreach(var tier in card.tiers)total+=tier.count;
       if(total>0){
@@ -248,7 +248,7 @@ namespace RunCard{
       }
     }
     void Timeline(CardData card){
-      Label("TIMELINE",372,440,120,16,12f,TextDim,TextAlignmentOptions.Left,true);
+      Label("TIMELINE",X0,440,120,16,12f,TextDim,TextAlignmentOptions.Left,true);
       // A long run shows only its last 40 stages.
       var trophies=new List<string>();
       // These colour tags only take effect because the trophy label is drawn with rich text on.
@@ -259,7 +259,7 @@ namespace RunCard{
         trophies.Add("PEAK <color=#"+ColorUtility.ToHtmlStringRGB(tint)+">"+card.peakDifficulty+"</color>");
       }
       if(trophies.Count>0)Label(string.Join("   ·   ",trophies.ToArray()),502,440,658,16,12f,TextDim,TextAlignmentOptions.Right,true,8f,false,true);
-      const float x0=372,barY=464,barH=28;
+      const float barY=464,barH=28;
       // first is the index of the oldest stage shown. Labels use first+i+1, so numbering continues
       // past 40.
       int first=Mathf.Max(0,card.stages.Count-40),count=card.stages.Count-first;
@@ -268,7 +268,7 @@ namespace RunCard{
       for(int i=0;i<count;i++)total+=Mathf.Max(0f,card.stages[first+i].seconds);
       // This also keeps the widths below from dividing by zero.
       if(count==0||total<=0)return; // no stage was ever measured
-      float width=X1-x0-3f*(count-1);
+      float width=X1-X0-3f*(count-1);
       var widths=new float[count];
       float measured=0f;
       for(int i=0;i<count;i++){
@@ -279,7 +279,7 @@ namespace RunCard{
         measured+=widths[i];
       }
       Color alternate=new Color(accent.r*0.72f,accent.g*0.72f,accent.b*0.72f,1f);
-      float cursor=x0;
+      float cursor=X0;
       for(int i=0;i<count;i++){
         var stage=card.stages[first+i];
         // Widths may drop below 14 after rescaling. Text is dropped by width: the number needs 18,
@@ -306,7 +306,7 @@ namespace RunCard{
     // Without a timeline the in-game stats take the same band.
     // Two columns of stat rows with a divider between them.
     void GameStats(CardData card){
-      Label("STATS",372,440,120,16,12f,TextDim,TextAlignmentOptions.Left,true);
+      Label("STATS",X0,440,120,16,12f,TextDim,TextAlignmentOptions.Left,true);
       int rows=Mathf.Min(card.gameStats.Count,8);
       if(rows==0)return;
       // The left column takes the extra row when rows is odd. Example: 5 rows gives 3 left and 2
@@ -314,16 +314,16 @@ namespace RunCard{
       int half=(rows+1)/2;
       float colW=374;
       for(int i=0;i<rows;i++){
-        float x=372+(i/half)*(colW+40);
+        float x=X0+(i/half)*(colW+40);
         float y=464+(i%half)*19;
         Label(card.gameStats[i].Key,x,y,colW-90,19,13f,TextSoft,TextAlignmentOptions.Left);
         Label(card.gameStats[i].Value,x+colW-90,y,90,19,14f,TextMain,TextAlignmentOptions.Right,true,9f);
       }
       // The divider follows the longer, left column.
-      Box(372+colW+20,466,1,half*19-4,Mix(Color.white,0.1f));
+      Box(X0+colW+20,466,1,half*19-4,Mix(Color.white,0.1f));
     }
     void Encounters(CardData card){
-      EnemyRow("YOU KILLED",card.topKills,4,372,546,Mix(Color.white,0.28f));
+      EnemyRow("YOU KILLED",card.topKills,4,X0,546,Mix(Color.white,0.28f));
       const float box=168;
       float leftX=626;
       if(card.nemeses.Count>0)EnemyRow("HURT YOU MOST",card.nemeses,3,leftX,546,Mix(resultColor,0.6f));
