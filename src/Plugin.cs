@@ -159,7 +159,7 @@ namespace RunCard
         private bool CreateOverlayButton(GameEndReportPanelController panel)
         {
             DestroyOverlay();
-            overlay = ScreenLayer("RunCardButtonLayer", out var layer);
+            overlay = ScreenLayer("RunCardButtonLayer", out _);
 
             var go = CloneButton(panel, overlay.transform, OpenText(), OnOpenButton, besideContinue: false);
             if (go == null)
@@ -168,16 +168,16 @@ namespace RunCard
                 return false;
             }
 
-            var h = (RectTransform)panel.continueButton.transform;
+            var continueRect = (RectTransform)panel.continueButton.transform;
             // The rect can read near zero before layout has run. These are the fallback sizes.
-            float w = h.rect.width > 60f ? h.rect.width : 300f;
-            float hh = h.rect.height > 20f ? h.rect.height : 52f;
-            var rect2 = (RectTransform)go.transform;
+            float w = continueRect.rect.width > 60f ? continueRect.rect.width : 300f;
+            float h = continueRect.rect.height > 20f ? continueRect.rect.height : 52f;
+            var rect = (RectTransform)go.transform;
             // Anchored to the bottom-right corner, 48 units in from each edge.
-            rect2.pivot = rect2.anchorMax = rect2.anchorMin = new Vector2(1f, 0f);
-            rect2.anchoredPosition = new Vector2(-48f, 48f);
-            rect2.sizeDelta = new Vector2(w, hh);
-            openButtonRect = rect2;
+            rect.pivot = rect.anchorMax = rect.anchorMin = new Vector2(1f, 0f);
+            rect.anchoredPosition = new Vector2(-48f, 48f);
+            rect.sizeDelta = new Vector2(w, h);
+            openButtonRect = rect;
             return true;
         }
 
@@ -188,7 +188,7 @@ namespace RunCard
             var canvas = go.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Sort above the other overlay canvases, leaving out the cursor's.
-            int cap = 0;
+            int highest = 0;
             // Takes the highest order among the other root overlay canvases, skipping any whose
             // name contains "cursor", so the cursor still draws on top.
             foreach (var c in UnityEngine.Object.FindObjectsOfType<Canvas>())
@@ -196,12 +196,12 @@ namespace RunCard
                 if (c != canvas && c.isRootCanvas && c.renderMode == RenderMode.ScreenSpaceOverlay
                     && c.name.IndexOf("cursor", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    cap = Mathf.Max(cap, c.sortingOrder);
+                    highest = Mathf.Max(highest, c.sortingOrder);
                 }
             }
 
             // Capped to stay within the range Unity accepts for sortingOrder.
-            canvas.sortingOrder = Mathf.Min(cap + 1, 32000);
+            canvas.sortingOrder = Mathf.Min(highest + 1, 32000);
 
             // Scale against a 1920x1080 reference, so clones of the report's buttons keep their
             // size at any resolution.
@@ -605,19 +605,19 @@ namespace RunCard
         // same raycasters (or a GraphicRaycaster), so the cloned buttons on it take clicks.
         private void SetUpPreviewInput(GameEndReportPanelController panel)
         {
-            var o = panel.continueButton.GetComponentInParent<Canvas>();
-            var pc = preview.AddComponent<Canvas>();
-            pc.overrideSorting = true;
+            var continueCanvas = panel.continueButton.GetComponentInParent<Canvas>();
+            var previewCanvas = preview.AddComponent<Canvas>();
+            previewCanvas.overrideSorting = true;
             // One above the canvas holding Continue, so the preview and its buttons draw over the
             // panel.
-            pc.sortingOrder = (o != null ? o.sortingOrder : 0) + 1;
+            previewCanvas.sortingOrder = (continueCanvas != null ? continueCanvas.sortingOrder : 0) + 1;
             bool reusedRaycaster = false;
-            if (o != null)
+            if (continueCanvas != null)
             {
                 // The raycaster types on Continue's canvas are copied, so clicks reach the clones
                 // the same way they reach Continue. A plain GraphicRaycaster is used only if there
                 // were none.
-                foreach (var raycaster in o.GetComponents<BaseRaycaster>())
+                foreach (var raycaster in continueCanvas.GetComponents<BaseRaycaster>())
                 {
                     if (preview.GetComponent(raycaster.GetType()) == null)
                     {
