@@ -21,7 +21,7 @@ internal static class ClipboardImage {
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GlobalUnlock(IntPtr memory);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr GlobalFree(IntPtr memory);
 
-    public static bool TryCopy(UnityEngine.Color32[] pixels, int width, int height) {
+    public static bool TryCopy(Color32[] pixels, int width, int height) {
         // The loop indexes pixels as width*height, so any other length is refused.
         if (Application.platform != RuntimePlatform.WindowsPlayer || pixels == null
             || pixels.Length != width * height) {
@@ -57,9 +57,9 @@ internal static class ClipboardImage {
             // Clipboard data must be moveable global memory.
             var mem = GlobalAlloc(GmemMoveable, (UIntPtr)(uint)dib.Length);
             if (mem == IntPtr.Zero) return false;
-            var lock_ = GlobalLock(mem);
-            if (lock_ == IntPtr.Zero) { GlobalFree(mem); return false; }
-            Marshal.Copy(dib, 0, lock_, dib.Length);
+            var locked = GlobalLock(mem);
+            if (locked == IntPtr.Zero) { GlobalFree(mem); return false; }
+            Marshal.Copy(dib, 0, locked, dib.Length);
             GlobalUnlock(mem);
 
             if (!OpenClipboard(IntPtr.Zero)) { GlobalFree(mem); return false; }
