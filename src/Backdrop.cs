@@ -23,10 +23,10 @@ internal static class Backdrop {
         var aspect = (float)cardW / cardH;
 
         // Bluer accents earn a stronger tint in the haze and the wall panel.
-        var warmth = Mathf.Clamp01(0.5f + (accent.b - Mathf.Max(accent.r, accent.g)) * 1.2f);
-        // Boost runs 0.45 to 1. A pure red accent gives warmth 0 and boost 0.45; pure blue gives
-        // warmth 1 and boost 1.
-        var boost = Mathf.Lerp(0.45f, 1.00f, warmth);
+        var coolness = Mathf.Clamp01(0.5f + (accent.b - Mathf.Max(accent.r, accent.g)) * 1.2f);
+        // Boost runs 0.45 to 1. A pure red accent gives coolness 0 and boost 0.45; pure blue gives
+        // coolness 1 and boost 1.
+        var boost = Mathf.Lerp(0.45f, 1.00f, coolness);
         var hazeStr = 0.22f * boost;
         var mistStr = 0.16f * boost;
         var wallStr = 0.20f * boost;
@@ -34,7 +34,7 @@ internal static class Backdrop {
         for (int y = 0; y < 338; y++) {
             var vDn = y / 337f;                                // 0 top .. 1 bottom
             // Texture rows start at the bottom, so the top row (y = 0) is stored last.
-            var srcRow = (337 - y) * 600;
+            var row = (337 - y) * 600;
             for (int x = 0; x < 600; x++) {
                 var u = x / 599f;
                 var px = u * cardW;
@@ -75,12 +75,12 @@ internal static class Backdrop {
                 var sdx = px - 1235f;
                 var sdy = py - 800f;
                 var rad = Mathf.Sqrt(sdx * sdx + sdy * sdy);
-                var scroll = (Mathf.Clamp01(1f - Mathf.Abs(rad - 430f) / 1.6f) * 0.05f
+                var rings = (Mathf.Clamp01(1f - Mathf.Abs(rad - 430f) / 1.6f) * 0.05f
                             + Mathf.Clamp01(1f - Mathf.Abs(rad - 560f) / 1.6f) * 0.032f)
                            * (1f - wall) * 255f;
-                r += scroll;
-                g += scroll;
-                b += scroll;
+                r += rings;
+                g += rings;
+                b += rings;
 
                 // A vignette darkening toward the edges.
                 var nx = (u - 0.5f) * 2f;
@@ -94,7 +94,7 @@ internal static class Backdrop {
                 g = g * shade + noise;
                 b = b * shade + noise;
 
-                pixels[srcRow + x] = new Color32(ToByte(r), ToByte(g), ToByte(b), 255);
+                pixels[row + x] = new Color32(ToByte(r), ToByte(g), ToByte(b), 255);
             }
         }
 
