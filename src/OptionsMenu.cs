@@ -16,22 +16,22 @@ internal static class OptionsMenu {
         ConfigEntry<float> scale, ConfigEntry<string> outputFolder) {
         // Every call passes the same GUID and name, so all entries appear under one mod.
         ModSettingsManager.SetModDescription("Turns the run report into a shareable image. Open it on " +
-            "the run report screen, save it, paste it.", "quarafen.runcard", "RunCard");
+            "the run report screen, save it, paste it.", Plugin.Guid, Plugin.Name);
         ModSettingsManager.AddOption(new KeyBindOption(openKey),
-            "quarafen.runcard", "RunCard");
+            Plugin.Guid, Plugin.Name);
         ModSettingsManager.AddOption(new CheckBoxOption(copyToClipboard),
-            "quarafen.runcard", "RunCard");
+            Plugin.Guid, Plugin.Name);
         ModSettingsManager.AddOption(new CheckBoxOption(showButton),
-            "quarafen.runcard", "RunCard");
+            Plugin.Guid, Plugin.Name);
         ModSettingsManager.AddOption(new CheckBoxOption(showCredit),
-            "quarafen.runcard", "RunCard");
+            Plugin.Guid, Plugin.Name);
         // Five positions: 1.00, 1.25, 1.50, 1.75 and 2.00, shown as "1.25x".
         ModSettingsManager.AddOption(
             new StepSliderOption(scale, new RiskOfOptions.OptionConfigs.StepSliderConfig {
                 min = 1.0f, max = 2.0f, increment = 0.25f, FormatString = "{0:0.00}x" }),
-            "quarafen.runcard", "RunCard");
+            Plugin.Guid, Plugin.Name);
         ModSettingsManager.AddOption(new StringInputFieldOption(outputFolder),
-            "quarafen.runcard", "RunCard");
+            Plugin.Guid, Plugin.Name);
 
         // Use icon.png from the plugin folder when present. Failure just means no icon.
         try {
@@ -43,7 +43,7 @@ internal static class OptionsMenu {
             if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path))) return;
             ModSettingsManager.SetModIcon(
                 Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f)),
-                "quarafen.runcard", "RunCard");
+                Plugin.Guid, Plugin.Name);
         } catch (Exception e) {
             Plugin.Log.LogInfo("No icon in the settings menu: " + e.Message);
         }
