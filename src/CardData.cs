@@ -500,9 +500,9 @@ namespace RunCard
             if (perBody == null) return 0;
             List<CardEnemy> all = new List<CardEnemy>();
             // Walks every body index, since per-body stats have no list of their own.
-            for (int a = 0; a < BodyCatalog.bodyCount; a++)
+            for (int i = 0; i < BodyCatalog.bodyCount; i++)
             {
-                StatDef def = perBody.FindStatDef((BodyIndex)a);
+                StatDef def = perBody.FindStatDef((BodyIndex)i);
                 if (def == null) continue;
                 // Some per-body stats are kept as doubles, others as whole numbers
                 ulong value = def.dataType == StatDataType.Double
@@ -510,9 +510,9 @@ namespace RunCard
                     : stats.GetStatValueULong(def);
                 if (value == 0) continue;
 
-                CharacterBody body = BodyCatalog.GetBodyPrefabBodyComponent((BodyIndex)a);
+                CharacterBody body = BodyCatalog.GetBodyPrefabBodyComponent((BodyIndex)i);
                 // Display name, not the internal name: “Void Jailer”, not “VoidMegaCrabBody”
-                string name = body != null ? Clean(Language.GetString(body.baseNameToken)) : BodyCatalog.GetBodyName((BodyIndex)a);
+                string name = body != null ? Clean(Language.GetString(body.baseNameToken)) : BodyCatalog.GetBodyName((BodyIndex)i);
 
                 // Different bodies can share a display name; one entry per name, the rest added up
                 CardEnemy existing = all.Find(b => b.name == name);
